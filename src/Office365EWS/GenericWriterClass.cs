@@ -7,7 +7,6 @@ using Microsoft.Exchange.WebServices.Data;
 
 using TORTEZA.SysMessagingItems;
 using TORTEZA.Writer;
-using SysWriterCommon;
 
 
 using System.Runtime.CompilerServices;

@@ -306,7 +306,7 @@ namespace Office365EWSWriter
                                         if (objEWSContactItem != null)
                                         {
                                             f_itemInfo.Subject = objSYSContactItem.Subject;
-                                            f_itemInfo.FolderPath = objSYSContactItem.FoldePath;
+                                            f_itemInfo.FolderPath = objSYSContactItem.FolderPath;
                                             f_itemInfo.ExportedEntryID = objSYSContactItem.Contact_ID.m_objFolderID.m_strFolderID + "~" + objSYSContactItem.Contact_ID.strContactID;
 
                                             objEWSContactItem.Save(f_tempFolderID);
