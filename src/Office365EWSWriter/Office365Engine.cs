@@ -90,7 +90,7 @@ namespace Office365EWSWriter
                     exchangeService.TraceEnabled = false;
 
                     exchangeService.EnableScpLookup = false;
-                    exchangeService.Url = new Uri("https://outlook.office.com/EWS/Exchange.asmx");
+                    exchangeService.Url = new Uri(System.Configuration.ConfigurationManager.AppSettings["EWSUrl"] ?? "https://outlook.office.com/EWS/Exchange.asmx");
                     exchangeService.Credentials = new OAuthCredentials(clientsecretkey);
 
                     if ((exchangeService != null) && (exchangeService.Url != null))
@@ -166,7 +166,7 @@ namespace Office365EWSWriter
                     exchangeService.TraceEnabled = false;
 
                     exchangeService.EnableScpLookup = false;
-                    exchangeService.Url = new Uri("https://outlook.office.com/EWS/Exchange.asmx");
+                    exchangeService.Url = new Uri(System.Configuration.ConfigurationManager.AppSettings["EWSUrl"] ?? "https://outlook.office.com/EWS/Exchange.asmx");
                     exchangeService.Credentials = new OAuthCredentials(clientsecretkey);
                     ImpersonatedUserId impersonatedUserId = new ImpersonatedUserId(ConnectingIdType.SmtpAddress, p_ImpersonatedUserID);
                     exchangeService.ImpersonatedUserId = impersonatedUserId;
