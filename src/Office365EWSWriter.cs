@@ -120,7 +120,7 @@ namespace Office365EWSWriter
             bool Status = false;
             try
             {
-                if (m_isItemSerialised)
+                if (m_objOffice365Engine.m_isItemSerialised)
                 {
                     m_objOffice365Engine.eve_ExportDeserialisedObj += new Office365Engine.ExportDeserialisedObj(ExportSerializdsItem);
                     m_noOfSerItem = m_objOffice365Engine.m_noOfSerItem;
@@ -316,6 +316,7 @@ namespace Office365EWSWriter
                         }
                         else
                         {
+                            SerializeFailedItem(p_objFolder, p_objParams.objGenericMsgItem);
                             RaiseOnExportFailure(objInfo);
                         }
 
@@ -395,6 +396,7 @@ namespace Office365EWSWriter
                     {
                         RaiseExportCompleted();
                     }
+                    SerializeFailedItem(objThreadParameters.f_Folder, ObjGenericMsgItem);
                     RaiseOnExportFailure(objInfo);
                 }
             }
@@ -408,6 +410,23 @@ namespace Office365EWSWriter
                 m_objResetEvent.Set();
                 objThreadParameters.IsProcessing = false;
                 GC.Collect();
+            }
+        }
+
+        /// <summary>Saves a failed item, with the bytes of its EML or ICS file, for Resume to export again.</summary>
+        private void SerializeFailedItem(Folder p_objFolder, GenericMessageItem p_objItem)
+        {
+            try
+            {
+                SerializeParams objSerializeParams = new SerializeParams { GenericMessageItem = p_objItem, SysFolderObj = p_objFolder };
+                string strFilePath = p_objItem is Mail ? ((Mail)p_objItem).m_strEMLFilePath : (p_objItem is AppointmentItem ? ((AppointmentItem)p_objItem).ICSPath : null);
+                if (File.Exists(strFilePath))
+                    objSerializeParams.TempEmlBytes = File.ReadAllBytes(strFilePath);
+                m_objOffice365Engine.SeriliazeFailedObject(SerializeobjPath, objSerializeParams);
+            }
+            catch (System.Exception ex)
+            {
+                m_objLogFile.LogError(MethodBase.GetCurrentMethod().Name, "SerializeFailedItem()", ex);
             }
         }
 

@@ -27,7 +27,7 @@ namespace Office365EWSWriter
         public Microsoft.Exchange.WebServices.Data.FolderId m_CurrentFolderID = null;
         public bool m_IsPaused = false;
         public event ExportDeserialisedObj eve_ExportDeserialisedObj;
-        private bool m_isItemSerialised = false;
+        internal bool m_isItemSerialised = false;
         internal bool m_isItemDeSerialised = false;
         internal int m_noOfSerItem = 0;
         internal bool isExportStopped = false;
@@ -3280,6 +3280,7 @@ namespace Office365EWSWriter
             try
             {
                 isExportStopped = true;
+                isSuccess = true;
             }
             catch (Exception Ex)
             {
