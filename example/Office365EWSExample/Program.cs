@@ -1,3 +1,4 @@
+// Example host program: does the part of the maker's migration program, which can't be had here (see README.md).
 using System;
 using System.Collections.Generic;
 using System.IO;
