@@ -385,7 +385,7 @@ namespace Office365EWSWriter
                                         f_itemInfo.Type = ItemType.DISTLIST;
                                         if (objEWSDistList != null)
                                         {
-                                            f_itemInfo.Subject = f_itemInfo.ToString() + objEWSDistList.DisplayName;
+                                            f_itemInfo.Subject = objEWSDistList.DisplayName;
                                             f_itemInfo.FolderPath = r_ObjDistListItem.FolderPath;
                                             f_itemInfo.ExportedEntryID = r_ObjDistListItem.DistList_ID.m_objFolderID.m_strFolderID + "~" + r_ObjDistListItem.DistList_ID.strDistributionListID;
                                             objEWSDistList.Save(f_tempFolderID);

@@ -13,10 +13,10 @@ namespace Office365EWSWriter.Tests
     public class ItemTests
     {
         /// <summary>Adds the folder and the item through a new writer, and returns what the stand-in stored.</summary>
-        private static XElement Export(StandInMailbox p_objMailbox, FolderType p_enmFolderType, GenericMessageItem p_objItem)
+        private static XElement Export(StandInMailbox p_objMailbox, FolderType p_enmFolderType, GenericMessageItem p_objItem, List<ItemInfo> p_objSucceeded = null)
         {
             Office365EWSWriter objWriter = p_objMailbox.CreateWriter();
-            List<ItemInfo> objSucceeded = new List<ItemInfo>();
+            List<ItemInfo> objSucceeded = p_objSucceeded ?? new List<ItemInfo>();
             objWriter.OnExportSuccess += objSucceeded.Add;
             Folder objFolder = new Folder { m_folderPath = @"\Mailbox\Items", m_strMailboxName = "Mailbox", m_FolderType = p_enmFolderType };
 
@@ -186,7 +186,10 @@ namespace Office365EWSWriter.Tests
                 objList.Members.Add(new DistListEntry { Name = "Ann", EmailID = "ann@contoso.com" });
                 objList.Members.Add(new DistListEntry { Name = "Bob", EmailID = "bob@contoso.com" });
 
-                XElement objStored = Export(objMailbox, FolderType.Contact, objList);
+                List<ItemInfo> objSucceeded = new List<ItemInfo>();
+                XElement objStored = Export(objMailbox, FolderType.Contact, objList, objSucceeded);
+
+                Assert.Equal("Team", objSucceeded.Single().Subject);
 
                 Assert.Equal("Team", (string)objStored.Element("DisplayName"));
                 Assert.Equal("Everyone", (string)objStored.Element("Body").Element("Text"));
