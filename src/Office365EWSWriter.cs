@@ -122,6 +122,7 @@ namespace Office365EWSWriter
             {
                 if (m_objOffice365Engine.m_isItemSerialised)
                 {
+                    m_objOffice365Engine.eve_ExportDeserialisedObj -= new Office365Engine.ExportDeserialisedObj(ExportSerializdsItem);
                     m_objOffice365Engine.eve_ExportDeserialisedObj += new Office365Engine.ExportDeserialisedObj(ExportSerializdsItem);
                     m_noOfSerItem = m_objOffice365Engine.m_noOfSerItem;
                     Status = m_objOffice365Engine.DeSerializeObjects(SerializeobjPath);
@@ -179,6 +180,8 @@ namespace Office365EWSWriter
                     }
                     catch (System.Exception ex)
                     {
+                        if (ObjTempEml != null)
+                            ObjTempEml.Close();
                         m_objLogFile.LogError(MethodBase.GetCurrentMethod().Name, "ExportSerializdsItem()",ex);
                     }
                     CreateParams ObjCreateParams = new CreateParams();
@@ -241,10 +244,11 @@ namespace Office365EWSWriter
                                     objOfcFolder = this.m_objOffice365Engine.AddFolder(objParentFolID, f, strFolderType, this.m_objArrParams[0].f_objExchangeService);
                                 }
                                 objParentFolID = objOfcFolder.Id;
-                                m_objFolderColl.Add(strCurFolNm, objOfcFolder.Id);
+                                lock (m_objFolderColl)
+                                    m_objFolderColl.Add(strCurFolNm, objOfcFolder.Id);
                             }
                         }
-                        if (objOfcFolder != null)
+                        if (objParentFolID != null)
                             bstatus = true;
                     }
                     catch (ServerBusyException exx)
@@ -337,14 +341,14 @@ namespace Office365EWSWriter
                             {
                                 m_objArrParams[0].f_Folder = p_objFolder;
                                 m_objArrParams[0].f_objCreateParams = objParams;
-                                System.Threading.ThreadPool.QueueUserWorkItem(new System.Threading.WaitCallback(ThreadPoolCallBack), m_objArrParams[0]);
+                                System.Threading.ThreadPool.QueueUserWorkItem(new System.Threading.WaitCallback(ThreadPoolCallBack), new ThreadParams { f_Folder = p_objFolder, f_objCreateParams = objParams, f_objExchangeService = m_objArrParams[0].f_objExchangeService });
                                 m_intFlag = 1;
                             }
                             else
                             {
                                 m_objArrParams[1].f_Folder = p_objFolder;
                                 m_objArrParams[1].f_objCreateParams = objParams;
-                                System.Threading.ThreadPool.QueueUserWorkItem(new System.Threading.WaitCallback(ThreadPoolCallBack), m_objArrParams[1]);
+                                System.Threading.ThreadPool.QueueUserWorkItem(new System.Threading.WaitCallback(ThreadPoolCallBack), new ThreadParams { f_Folder = p_objFolder, f_objCreateParams = objParams, f_objExchangeService = m_objArrParams[1].f_objExchangeService });
                                 m_intFlag = 0;
                             }
                         }
@@ -370,7 +374,7 @@ namespace Office365EWSWriter
                 FolderId objOfcFolder = GetFolderID(objThreadParameters.f_Folder.m_folderPath);
                 if (objOfcFolder == null)
                 {
-                    return;
+                    m_objLogFile.LogError(MethodBase.GetCurrentMethod().Name, "FOLDER NOT FOUND: " + objThreadParameters.f_Folder.m_folderPath, "");
                 }
                 if (m_objOffice365Engine.m_CurrentFolderID == null)
                     m_objOffice365Engine.m_CurrentFolderID = objOfcFolder;
@@ -383,7 +387,7 @@ namespace Office365EWSWriter
                     bstatus = m_objOffice365Engine.addItem(objOfcFolder, ObjGenericMsgItem, ref objInfo, objThreadParameters.f_objExchangeService);
                     if (m_objOffice365Engine.m_isItemDeSerialised)
                     {
-                        m_noOfExpoertedSerItem++;
+                        Interlocked.Increment(ref m_noOfExpoertedSerItem);
                     }
                 }
                 if (bstatus)
@@ -392,12 +396,12 @@ namespace Office365EWSWriter
                 }
                 else
                 {
-                    if (m_objOffice365Engine.m_isItemDeSerialised && m_noOfExpoertedSerItem == m_noOfSerItem)
-                    {
-                        RaiseExportCompleted();
-                    }
                     SerializeFailedItem(objThreadParameters.f_Folder, ObjGenericMsgItem);
                     RaiseOnExportFailure(objInfo);
+                }
+                if (m_objOffice365Engine.m_isItemDeSerialised && m_noOfExpoertedSerItem == m_noOfSerItem)
+                {
+                    RaiseExportCompleted();
                 }
             }
             catch (System.Exception ex)
@@ -450,8 +454,11 @@ namespace Office365EWSWriter
             FolderId objOfcFolderID = null;
             try
             {
-                if (this.m_objFolderColl.ContainsKey(p_folderPath))
-                    objOfcFolderID = this.m_objFolderColl[p_folderPath];
+                lock (m_objFolderColl)
+                {
+                    if (this.m_objFolderColl.ContainsKey(p_folderPath))
+                        objOfcFolderID = this.m_objFolderColl[p_folderPath];
+                }
             }
             catch (System.Exception ex)
             {

@@ -60,7 +60,14 @@ namespace Office365EWSWriter
             }
             catch
             {
-                System.IO.File.WriteAllText(fileName + ".xml", traceContent);
+                try
+                {
+                    System.IO.File.WriteAllText(fileName + ".xml", traceContent);
+                }
+                catch (Exception ex)
+                {
+                    Office365Engine.m_objLogFile.LogError("TraceListener", "CreateXMLTextFile", ex);
+                }
             }
         }
     }

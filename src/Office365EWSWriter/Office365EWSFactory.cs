@@ -88,6 +88,7 @@ namespace Office365EWSWriter
             catch (Exception Ex)
             {
                 m_objLogFile.LogError("[CreateMailboxWriter]", "NULL Exchange Web Service", Ex);
+                m_objOffice365EWSWriter = null;
             }
 
             return m_objOffice365EWSWriter;

@@ -43,6 +43,7 @@ namespace Office365EWSWriter
             m_strInvalidCharacters = new string(Path.GetInvalidPathChars());
             m_strInvalidCharacters = m_strInvalidCharacters.Replace(@":", "");
             m_strInvalidCharacters = m_strInvalidCharacters.Replace("\"", "");
+            m_strInvalidCharacters = Regex.Replace(m_strInvalidCharacters, "[<>|\t\r\n]", "");
             m_strInvalidCharacters = string.Format(@"[{0}]+", m_strInvalidCharacters);
             m_regEx = new Regex(m_strInvalidCharacters);
         }
@@ -671,7 +672,7 @@ namespace Office365EWSWriter
                         {
                             SearchFilter searchFilter = null;
                             List<SearchFilter> searchFilterList = new List<SearchFilter>();
-                            searchFilterList.Add(new SearchFilter.ContainsSubstring(FolderSchema.DisplayName, f_foldername));
+                            searchFilterList.Add(new SearchFilter.ContainsSubstring(FolderSchema.DisplayName, f_foldername, ContainmentMode.FullString, ComparisonMode.IgnoreCase));
                             searchFilter = new SearchFilter.SearchFilterCollection(LogicalOperator.Or, searchFilterList.ToArray());
                             FindFoldersResults findFolderResult = p_objExchangeService.FindFolders(destFolder.Id, searchFilter, new FolderView(10));
                             if (findFolderResult != null)
@@ -740,7 +741,7 @@ namespace Office365EWSWriter
             {
                 SearchFilter searchFilter = null;
                 List<SearchFilter> searchFilterList = new List<SearchFilter>();
-                searchFilterList.Add(new SearchFilter.ContainsSubstring(FolderSchema.DisplayName, p_FolderName));
+                searchFilterList.Add(new SearchFilter.ContainsSubstring(FolderSchema.DisplayName, p_FolderName, ContainmentMode.FullString, ComparisonMode.IgnoreCase));
                 searchFilter = new SearchFilter.SearchFilterCollection(LogicalOperator.Or, searchFilterList.ToArray());
                 FindFoldersResults findFolderResult = p_objExchangeService.FindFolders(p_ParentFolderID, searchFilter, new FolderView(10));
                 if (findFolderResult != null)
@@ -803,7 +804,7 @@ namespace Office365EWSWriter
             {
                 SearchFilter searchFilter = null;
                 List<SearchFilter> searchFilterList = new List<SearchFilter>();
-                searchFilterList.Add(new SearchFilter.ContainsSubstring(FolderSchema.DisplayName, p_FolderName));
+                searchFilterList.Add(new SearchFilter.ContainsSubstring(FolderSchema.DisplayName, p_FolderName, ContainmentMode.FullString, ComparisonMode.IgnoreCase));
                 searchFilter = new SearchFilter.SearchFilterCollection(LogicalOperator.Or, searchFilterList.ToArray());
                 FindFoldersResults findFolderResult = p_objExchangeService.FindFolders(parentFolder.Id, searchFilter, new FolderView(10));
                 if (findFolderResult != null)
@@ -940,9 +941,10 @@ namespace Office365EWSWriter
                                             var charEncodingStartIndex = emailContent.IndexOf("charset=");
                                             var charEncodingString = emailContent.Substring(charEncodingStartIndex, emailContent.Length - charEncodingStartIndex);
 
-                                            charEncodingStartIndex = charEncodingStartIndex + 8;
-                                            var charEncodingLength = charEncodingString.IndexOf("\"");
-                                            charEncodingLength = charEncodingLength - 8;
+                                            charEncodingString = charEncodingString.Substring(8).TrimStart('"', '\'');
+                                            charEncodingStartIndex = emailContent.Length - charEncodingString.Length;
+                                            var charEncodingLength = charEncodingString.IndexOfAny(new char[] { '"', '\'', ';', '>', ' ' });
+                                            charEncodingLength = charEncodingLength < 0 ? charEncodingString.Length : charEncodingLength;
 
                                             string htmlEncoding = emailContent.Substring(charEncodingStartIndex, charEncodingLength);
 
@@ -992,7 +994,7 @@ namespace Office365EWSWriter
                                         if(!string.IsNullOrEmpty(richEditControl.Rtf))
                                         {
                                             byte[] byteArray = System.Text.Encoding.UTF8.GetBytes(richEditControl.Rtf);
-                                            m_objEWSMailItem.Body = richEditControl.Rtf;
+                                            m_objEWSMailItem.Body = richEditControl.Text;
                                             byteArray = null;
                                         }
                                         richEditControl.Dispose();
@@ -1032,6 +1034,7 @@ namespace Office365EWSWriter
                         catch (Exception Ex)
                         {
                             m_objLogFile.LogError("Office365Engine", methodName, Ex);
+                            return null;
                         }
                     }
                     else
@@ -1140,9 +1143,10 @@ namespace Office365EWSWriter
                                         var charEncodingStartIndex = emailContent.IndexOf("charset=");
                                         var charEncodingString = emailContent.Substring(charEncodingStartIndex, emailContent.Length - charEncodingStartIndex);
 
-                                        charEncodingStartIndex = charEncodingStartIndex + 8;
-                                        var charEncodingLength = charEncodingString.IndexOf("\"");
-                                        charEncodingLength = charEncodingLength - 8;
+                                        charEncodingString = charEncodingString.Substring(8).TrimStart('"', '\'');
+                                        charEncodingStartIndex = emailContent.Length - charEncodingString.Length;
+                                        var charEncodingLength = charEncodingString.IndexOfAny(new char[] { '"', '\'', ';', '>', ' ' });
+                                        charEncodingLength = charEncodingLength < 0 ? charEncodingString.Length : charEncodingLength;
                                         string htmlEncoding = emailContent.Substring(charEncodingStartIndex, charEncodingLength);
 
                                         if (htmlEncoding.Contains("'"))
@@ -1158,7 +1162,7 @@ namespace Office365EWSWriter
                             }
                         }
                        
-                        else if ((object)p_tempMail.HTMLBody != null)
+                        else if (!string.IsNullOrEmpty(p_tempMail.HTMLBody))
                         {
                             if ((object)p_tempMail.HTMLBody != null)
                             {
@@ -1178,7 +1182,7 @@ namespace Office365EWSWriter
                                 m_objEWSMailItem.Body.BodyType = BodyType.HTML;
                             }
                         }
-                        else if ((object)p_tempMail.RTFBody != null)
+                        else if (!string.IsNullOrEmpty(p_tempMail.RTFBody))
                         {
                             if ((object)p_tempMail.RTFBody != null && p_tempMail.RTFBody != "")
                             {
@@ -1192,7 +1196,7 @@ namespace Office365EWSWriter
                                     if (!string.IsNullOrEmpty(richEditControl.Rtf))
                                     {
                                         byte[] byteArray = System.Text.Encoding.UTF8.GetBytes(richEditControl.Rtf);
-                                        m_objEWSMailItem.Body = richEditControl.Rtf;
+                                        m_objEWSMailItem.Body = richEditControl.Text;
                                         byteArray = null;
                                     }
                                     richEditControl.Dispose();
@@ -1761,6 +1765,7 @@ namespace Office365EWSWriter
                     {
                         char[] delimiters = { ';', ',' };
                         string[] ChildrenList = f_sysContactItem.Children.Split(delimiters, StringSplitOptions.RemoveEmptyEntries);
+                        contactItem.Children.Clear();
                         foreach (string strChild in ChildrenList)
                         {
                             contactItem.Children.Add(m_regEx.Replace(strChild, m_replacementString));

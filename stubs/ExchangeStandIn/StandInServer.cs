@@ -124,7 +124,7 @@ namespace ExchangeStandIn
                         string strParent = GetFolderPath(p_strMailbox, p_objRequest.Element("ParentFolderIds").Elements().First());
                         XElement objFilter = p_objRequest.Element("Restriction").Elements().First();
                         int intMaxEntries = (int)p_objRequest.Element("IndexedPageFolderView").Attribute("MaxEntriesReturned");
-                        return new XElement("Folders", Directory.GetDirectories(strParent).Select(ReadFolder)
+                        return new XElement("Folders", Directory.GetDirectories(strParent).OrderBy(p_strPath => p_strPath, StringComparer.Ordinal).Select(ReadFolder)
                             .Where(p_objFolder => Matches(objFilter, p_objFolder)).Take(intMaxEntries));
                     }
                 case "CreateItem":
@@ -202,7 +202,10 @@ namespace ExchangeStandIn
                 case "Contains":
                     string strField = ((string)p_objFilter.Element("FieldURI").Attribute("FieldURI")).Split(':').Last();
                     string strValue = (string)p_objFolder.Element(strField) ?? "";
-                    return strValue.IndexOf((string)p_objFilter.Element("Constant").Attribute("Value"), StringComparison.OrdinalIgnoreCase) >= 0;
+                    string strConstant = (string)p_objFilter.Element("Constant").Attribute("Value");
+                    if ((string)p_objFilter.Attribute("ContainmentMode") == "FullString")
+                        return string.Equals(strValue, strConstant, StringComparison.OrdinalIgnoreCase);
+                    return strValue.IndexOf(strConstant, StringComparison.OrdinalIgnoreCase) >= 0;
                 default:
                     throw new StandInException("ErrorUnsupportedQueryFilter", "The stand-in does not search with " + p_objFilter.Name.LocalName + ".");
             }

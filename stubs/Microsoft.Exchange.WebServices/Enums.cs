@@ -11,6 +11,10 @@ namespace Microsoft.Exchange.WebServices.Data
 
     public enum LogicalOperator { And, Or }
 
+    public enum ContainmentMode { FullString }
+
+    public enum ComparisonMode { IgnoreCase }
+
     public enum BodyType { HTML, Text }
 
     public enum Importance { Low, Normal, High }

@@ -173,17 +173,21 @@ namespace Microsoft.Exchange.WebServices.Data
         {
             private PropertyDefinition m_objProperty;
             private string m_strValue;
+            private ContainmentMode m_enmContainmentMode;
+            private ComparisonMode m_enmComparisonMode;
 
-            public ContainsSubstring(PropertyDefinition p_objProperty, string p_strValue)
+            public ContainsSubstring(PropertyDefinition p_objProperty, string p_strValue, ContainmentMode p_enmContainmentMode, ComparisonMode p_enmComparisonMode)
             {
                 m_objProperty = p_objProperty;
                 m_strValue = p_strValue;
+                m_enmContainmentMode = p_enmContainmentMode;
+                m_enmComparisonMode = p_enmComparisonMode;
             }
 
             internal override XElement ToXml()
             {
-                return new XElement("Contains", new XElement("FieldURI", new XAttribute("FieldURI", m_objProperty.Uri)),
-                    new XElement("Constant", new XAttribute("Value", m_strValue)));
+                return new XElement("Contains", new XAttribute("ContainmentMode", m_enmContainmentMode), new XAttribute("ContainmentComparison", m_enmComparisonMode),
+                    new XElement("FieldURI", new XAttribute("FieldURI", m_objProperty.Uri)), new XElement("Constant", new XAttribute("Value", m_strValue)));
             }
         }
 

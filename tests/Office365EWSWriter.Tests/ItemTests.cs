@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Text;
 using System.Xml.Linq;
 using MimeKit;
 using TORTEZA.SysMessagingItems;
@@ -77,6 +78,64 @@ namespace Office365EWSWriter.Tests
                 Assert.Equal("Inner", MimeMessage.Load(new MemoryStream(objAttachments["Forwarded.eml"])).Subject);
                 using (MsgReader.Outlook.Storage.Message objMsg = new MsgReader.Outlook.Storage.Message(new MemoryStream(objAttachments["Original.msg"])))
                     Assert.Equal("Inner msg", objMsg.Subject);
+            }
+        }
+
+        [Theory]
+        [InlineData(true, "<meta charset=\"utf-8\">")]
+        [InlineData(false, "<meta http-equiv=Content-Type content=text/html;charset=utf-8>")]
+        public void MailHtmlBytesAreDecodedWithTheCharsetThatTheyName(bool p_blnFromEml, string p_strMeta)
+        {
+            using (StandInMailbox objMailbox = new StandInMailbox())
+            {
+                string strHtml = "<html><head>" + p_strMeta + "</head><body>Grüße</body></html>";
+                Mail objMail = new Mail { Subject = "Greetings", ByteArrHtmlBody = Encoding.UTF8.GetBytes(strHtml), InternetCodepage = 1252, Categories = "Work", Importance = 2 };
+                objMail.Attachments.Add(new Attachment { FileName = "note.txt", AsArray = new byte[] { 49 } });
+                if (p_blnFromEml)
+                {
+                    objMail.m_strEMLFilePath = Path.Combine(objMailbox.TempPath, "mail.eml");
+                    File.WriteAllText(objMail.m_strEMLFilePath, "Subject: Greetings\r\n\r\nBody text\r\n");
+                }
+
+                XElement objStored = Export(objMailbox, FolderType.Mail, objMail);
+
+                Assert.Equal(strHtml, (string)objStored.Element("Body").Element("Text"));
+                Assert.Equal(new[] { "Work" }, Values(objStored, "Categories"));
+                Assert.Equal("High", (string)objStored.Element("Importance"));
+                if (!p_blnFromEml)
+                    Assert.Equal("note.txt", (string)objStored.Element("Attachments").Elements().Single().Element("Name"));
+            }
+        }
+
+        [Fact]
+        public void MailFromFieldsWithAnEmptyHtmlBodyKeepsItsTextBody()
+        {
+            using (StandInMailbox objMailbox = new StandInMailbox())
+            {
+                XElement objStored = Export(objMailbox, FolderType.Mail, new Mail { Subject = "Plain", HTMLBody = "", RTFBody = "", Body = "Plain text" });
+
+                Assert.Equal("Plain text", (string)objStored.Element("Body").Element("Text"));
+            }
+        }
+
+        [Fact]
+        public void MailFromEmlThatCannotBeFilledFailsAndKeepsItsEml()
+        {
+            using (StandInMailbox objMailbox = new StandInMailbox())
+            {
+                Office365EWSWriter objWriter = objMailbox.CreateWriter();
+                List<ItemInfo> objFailures = new List<ItemInfo>();
+                objWriter.OnExportFailure += objFailures.Add;
+                Folder objFolder = new Folder { m_folderPath = @"\Mailbox\Items", m_strMailboxName = "Mailbox", m_FolderType = FolderType.Mail };
+                string strEmlPath = Path.Combine(objMailbox.TempPath, "mail.eml");
+                File.WriteAllText(strEmlPath, "Subject: Unknown codepage\r\n\r\nBody text\r\n");
+                Assert.True(objWriter.AddFolder(objFolder));
+
+                Assert.False(objWriter.AddItem(objFolder, new CreateParams { objGenericMsgItem = new Mail { m_strEMLFilePath = strEmlPath, ByteArrHtmlBody = new byte[] { 60 }, InternetCodepage = 12345 } }));
+
+                Assert.Single(objFailures);
+                Assert.Empty(objMailbox.Items("Mailbox/Items"));
+                Assert.True(File.Exists(strEmlPath));
             }
         }
 

@@ -67,6 +67,8 @@ namespace Office365EWSWriter.Tests
             new TraceListener().Trace(strType, "<Envelope/>");
 
             Assert.Equal("<Envelope/>", File.ReadAllText(strType + ".xml"));
+            using (new FileStream(strType + ".xml", FileMode.Open, FileAccess.Read, FileShare.None))
+                new TraceListener().Trace(strType, "<Held/>");
         }
     }
 }

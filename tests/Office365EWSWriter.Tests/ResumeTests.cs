@@ -46,6 +46,12 @@ namespace Office365EWSWriter.Tests
         }
 
         [Fact]
+        public void ResumeOnThePoolsThreadsRaisesExportCompletedAfterTheLastItem()
+        {
+            Assert.Equal(new[] { "failure", "success Late", "completed" }, WriterTests.RunWithThreadCount("2", p_objExport => p_objExport.Resume()));
+        }
+
+        [Fact]
         public void ResumeWithNothingSavedRaisesExportCompleted()
         {
             using (StandInMailbox objMailbox = new StandInMailbox())
