@@ -150,7 +150,7 @@ namespace Office365EWSWriter
                     Folder p_objFolder = p_objSerializeParams.SysFolderObj;
                     try
                     {
-                        switch (((object)ObjGenericMsgItem).GetType().ToString().ToUpperInvariant())
+                        switch (ObjGenericMsgItem.GetType().ToString().ToUpperInvariant())
                         {
                             case "TORTEZA.SYSMESSAGINGITEMS.MAIL":
                                 ObjTempEml = new FileStream((((Mail)ObjGenericMsgItem).m_strEMLFilePath), FileMode.Create, FileAccess.Write);

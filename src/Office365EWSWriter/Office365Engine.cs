@@ -962,7 +962,7 @@ namespace Office365EWSWriter
                             }
                             else if (!string.IsNullOrEmpty(p_tempMail.HTMLBody))
                             {
-                                if ((object)p_tempMail.HTMLBody != null)
+                                if (p_tempMail.HTMLBody != null)
                                 {
                                     if (p_tempMail.ByteArrHtmlBody !=null)
                                         {
@@ -982,13 +982,13 @@ namespace Office365EWSWriter
                             }
                             else if (!string.IsNullOrEmpty(p_tempMail.RTFBody))
                             {
-                                if ((object)p_tempMail.RTFBody != null && p_tempMail.RTFBody != "")
+                                if (p_tempMail.RTFBody != null && p_tempMail.RTFBody != "")
                                 {
                                     System.Windows.Forms.RichTextBox richEditControl = new System.Windows.Forms.RichTextBox();
                                     MailManipulator objMailManipulator = new MailManipulator();
                                     
                                     m_objEWSMailItem.Body = objMailManipulator.Convert_RTF_to_HTML_UsingAspose(p_tempMail.RTFBody);
-                                    if ((object)m_objEWSMailItem.Body == null)
+                                    if (m_objEWSMailItem.Body == null)
                                     {
                                         richEditControl.Rtf = m_regEx.Replace(p_tempMail.RTFBody, m_replacementString);
                                         if(!string.IsNullOrEmpty(richEditControl.Rtf))
@@ -1004,7 +1004,7 @@ namespace Office365EWSWriter
                             else
                             {
 
-                                if ((object)p_tempMail.Body != null && p_tempMail.Body != "")
+                                if (p_tempMail.Body != null && p_tempMail.Body != "")
                                 m_objEWSMailItem.Body = m_regEx.Replace(p_tempMail.Body, m_replacementString);
                             if (!string.IsNullOrEmpty(p_tempMail.Body) && (m_objEWSMailItem.Body.Text.Contains("<PreserveSenderName>False</PreserveSenderName>")))
                             {
@@ -1164,7 +1164,7 @@ namespace Office365EWSWriter
                        
                         else if (!string.IsNullOrEmpty(p_tempMail.HTMLBody))
                         {
-                            if ((object)p_tempMail.HTMLBody != null)
+                            if (p_tempMail.HTMLBody != null)
                             {
                                 if (p_tempMail.ByteArrHtmlBody != null)
                                 {
@@ -1184,13 +1184,13 @@ namespace Office365EWSWriter
                         }
                         else if (!string.IsNullOrEmpty(p_tempMail.RTFBody))
                         {
-                            if ((object)p_tempMail.RTFBody != null && p_tempMail.RTFBody != "")
+                            if (p_tempMail.RTFBody != null && p_tempMail.RTFBody != "")
                             {
                                 System.Windows.Forms.RichTextBox richEditControl = new System.Windows.Forms.RichTextBox();
                                 MailManipulator objMailManipulator = new MailManipulator();
                                
                                 m_objEWSMailItem.Body = objMailManipulator.Convert_RTF_to_HTML_UsingAspose(p_tempMail.RTFBody);
-                                if ((object)m_objEWSMailItem.Body == null)
+                                if (m_objEWSMailItem.Body == null)
                                 {
                                     richEditControl.Rtf = m_regEx.Replace(p_tempMail.RTFBody, m_replacementString);
                                     if (!string.IsNullOrEmpty(richEditControl.Rtf))
@@ -1205,7 +1205,7 @@ namespace Office365EWSWriter
                         }
                         else
                         {
-                            if ((object)p_tempMail.Body != null && p_tempMail.Body != "")
+                            if (p_tempMail.Body != null && p_tempMail.Body != "")
                         m_objEWSMailItem.Body = m_regEx.Replace(p_tempMail.Body, m_replacementString);
                         if (!string.IsNullOrEmpty(p_tempMail.Body) && (m_objEWSMailItem.Body.Text.Contains("<PreserveSenderName>False</PreserveSenderName>")))
                         {
@@ -1416,9 +1416,9 @@ namespace Office365EWSWriter
 
                     try
                     {
-                        if ((object)f_sysContactItem.HTMLBody != null)
+                        if (f_sysContactItem.HTMLBody != null)
                             contactItem.Body = m_regEx.Replace(f_sysContactItem.HTMLBody, m_replacementString);
-                        else if ((object)f_sysContactItem.RTFBody != null)
+                        else if (f_sysContactItem.RTFBody != null)
                         {
                             MailManipulator objMailManipulator = new MailManipulator();
                             string result = objMailManipulator.Convert_RTF_to_HTML_UsingAspose(f_sysContactItem.RTFBody);
@@ -1438,7 +1438,7 @@ namespace Office365EWSWriter
                         }
                         else
                         {
-                            if ((object)f_sysContactItem.Body != null && f_sysContactItem.Body != "")
+                            if (f_sysContactItem.Body != null && f_sysContactItem.Body != "")
                             {
                                 contactItem.Body = m_regEx.Replace(f_sysContactItem.Body, m_replacementString);
                             }
@@ -1500,7 +1500,7 @@ namespace Office365EWSWriter
 
                     #region//others
 
-                    switch((int) f_sysContactItem.Importance)
+                    switch (f_sysContactItem.Importance)
                     {
                         case 2:
                             contactItem.Importance = Importance.High;
@@ -1885,12 +1885,12 @@ namespace Office365EWSWriter
                         distList.DisplayName = m_regEx.Replace(p_sysDistListItem.DLName, m_replacementString);
                     }
 
-                    if ((object)p_sysDistListItem.HTMLBody != null && p_sysDistListItem.HTMLBody != "")
+                    if (p_sysDistListItem.HTMLBody != null && p_sysDistListItem.HTMLBody != "")
                     {
                         distList.Body = m_regEx.Replace(p_sysDistListItem.HTMLBody, m_replacementString);
                         distList.Body.BodyType = BodyType.HTML;
                     }
-                    else if ((object)p_sysDistListItem.RTFBody != null && p_sysDistListItem.RTFBody != "")
+                    else if (p_sysDistListItem.RTFBody != null && p_sysDistListItem.RTFBody != "")
                     {
                         MailManipulator objMailManipulator = new MailManipulator();
                         string result = objMailManipulator.Convert_RTF_to_HTML_UsingAspose(p_sysDistListItem.RTFBody);
@@ -1909,7 +1909,7 @@ namespace Office365EWSWriter
                     }
                     else
                     {
-                        if ((object)p_sysDistListItem.Body != null && p_sysDistListItem.Body != "")
+                        if (p_sysDistListItem.Body != null && p_sysDistListItem.Body != "")
                         {
                             distList.Body = m_regEx.Replace(p_sysDistListItem.Body, m_replacementString);
                             distList.Body.BodyType = BodyType.Text;
@@ -1917,7 +1917,7 @@ namespace Office365EWSWriter
                     }
                     try
                     {
-                        if ((object)p_sysDistListItem.Subject != null && p_sysDistListItem.Subject != "")
+                        if (p_sysDistListItem.Subject != null && p_sysDistListItem.Subject != "")
                         {
                             distList.Subject = p_sysDistListItem.DLName;
                         }
@@ -1977,12 +1977,12 @@ namespace Office365EWSWriter
                 {
                     try
                     {
-                        if ((object)p_sysAppointmentItem.HTMLBody != null && p_sysAppointmentItem.HTMLBody != "")
+                        if (p_sysAppointmentItem.HTMLBody != null && p_sysAppointmentItem.HTMLBody != "")
                         {
                             calendarItem.Body = m_regEx.Replace(p_sysAppointmentItem.HTMLBody, m_replacementString);
                             calendarItem.Body.BodyType = BodyType.HTML;
                         }
-                        else if ((object)p_sysAppointmentItem.RTFBody != null && p_sysAppointmentItem.RTFBody != "")
+                        else if (p_sysAppointmentItem.RTFBody != null && p_sysAppointmentItem.RTFBody != "")
                         {
                             MailManipulator objMailManipulator = new MailManipulator();
                             string result = objMailManipulator.Convert_RTF_to_HTML_UsingAspose(p_sysAppointmentItem.RTFBody);
@@ -2001,7 +2001,7 @@ namespace Office365EWSWriter
                         }
                         else
                         {
-                            if ((object)p_sysAppointmentItem.Body != null && p_sysAppointmentItem.Body != "")
+                            if (p_sysAppointmentItem.Body != null && p_sysAppointmentItem.Body != "")
                             {
                                 calendarItem.Body = m_regEx.Replace(p_sysAppointmentItem.Body, m_replacementString);
                                 calendarItem.Body.BodyType = BodyType.Text;
@@ -2038,7 +2038,7 @@ namespace Office365EWSWriter
                     if (p_sysAppointmentItem.IsRecurring)
                     {
                         Recurrence rec = setRecurrenceForAppointment(p_sysAppointmentItem);
-                        if ((object)rec != null)
+                        if (rec != null)
                             calendarItem.Recurrence = rec;
                     }
 
@@ -2121,12 +2121,12 @@ namespace Office365EWSWriter
                 }
                 if (p_sysAppointmentItem != null)
                 {
-                    if ((object)p_sysAppointmentItem.Subject != null && p_sysAppointmentItem.Subject != "")
+                    if (p_sysAppointmentItem.Subject != null && p_sysAppointmentItem.Subject != "")
                     {
                         calendarItem.Subject = m_regEx.Replace(p_sysAppointmentItem.Subject, m_replacementString);
                     }
 
-                    if ((object)p_sysAppointmentItem.Location != null && p_sysAppointmentItem.Location != "")
+                    if (p_sysAppointmentItem.Location != null && p_sysAppointmentItem.Location != "")
                     {
                         calendarItem.Location = m_regEx.Replace(p_sysAppointmentItem.Location, m_replacementString);
                     }
@@ -2140,19 +2140,19 @@ namespace Office365EWSWriter
                             calendarItem.ReminderDueBy = p_sysAppointmentItem.ReminderTime;
                     }
 
-                    if ((object)p_sysAppointmentItem.StartTimeZone != null)
+                    if (p_sysAppointmentItem.StartTimeZone != null)
                     {
                         calendarItem.StartTimeZone = TimeZoneInfo.Local;
                     }
 
-                    if ((object)p_sysAppointmentItem.EndTimeZone != null)
+                    if (p_sysAppointmentItem.EndTimeZone != null)
                     {
                         calendarItem.EndTimeZone = TimeZoneInfo.Local;
                     }
 
                     if (p_sysAppointmentItem.BusyStatus >= 0)
                     {
-                        switch ((int)p_sysAppointmentItem.BusyStatus)
+                        switch (p_sysAppointmentItem.BusyStatus)
                         {
                             case 0:
                                 calendarItem.LegacyFreeBusyStatus = LegacyFreeBusyStatus.Free;
@@ -2372,12 +2372,12 @@ namespace Office365EWSWriter
 
                     try
                     {
-                        if ((object)p_sysTaskItem.HTMLBody != null && p_sysTaskItem.HTMLBody != "")
+                        if (p_sysTaskItem.HTMLBody != null && p_sysTaskItem.HTMLBody != "")
                         {
                             taskItem.Body = m_regEx.Replace(p_sysTaskItem.HTMLBody, m_replacementString);
                             taskItem.Body.BodyType = BodyType.HTML;
                         }
-                        else if ((object)p_sysTaskItem.RTFBody != null && p_sysTaskItem.RTFBody != "")
+                        else if (p_sysTaskItem.RTFBody != null && p_sysTaskItem.RTFBody != "")
                         {
                             MailManipulator objMailManipulator = new MailManipulator();
                             string result = objMailManipulator.Convert_RTF_to_HTML_UsingAspose(p_sysTaskItem.RTFBody);
@@ -2396,7 +2396,7 @@ namespace Office365EWSWriter
                         }
                         else
                         {
-                            if ((object)p_sysTaskItem.Body != null && p_sysTaskItem.Body != "")
+                            if (p_sysTaskItem.Body != null && p_sysTaskItem.Body != "")
                             {
                                 taskItem.Body = m_regEx.Replace(p_sysTaskItem.Body, m_replacementString);
                                 taskItem.Body.BodyType = BodyType.Text;
@@ -2483,7 +2483,7 @@ namespace Office365EWSWriter
                         taskItem.ReminderDueBy = p_sysTaskItem.ReminderTime;
                     }
                         
-                    if ((object)p_sysTaskItem.Subject != null && p_sysTaskItem.Subject != "")
+                    if (p_sysTaskItem.Subject != null && p_sysTaskItem.Subject != "")
                     {
                         taskItem.Subject = m_regEx.Replace(p_sysTaskItem.Subject, m_replacementString);
                     }
@@ -2545,7 +2545,7 @@ namespace Office365EWSWriter
                         
                     if (p_sysTaskItem.IsRecurring)
                     {
-                         if ((object)p_sysTaskItem.ObjectRecurrence != null)
+                         if (p_sysTaskItem.ObjectRecurrence != null)
                          {
                             Recurrence rec = setRecurrenceForTask(p_sysTaskItem);
                             taskItem.Recurrence = rec;
@@ -2642,7 +2642,7 @@ namespace Office365EWSWriter
             DayOfTheWeek[] weekDays = null;
             try
             {
-                if ((object)p_sysAppointmentItem.RecurrenceObject!=null)
+                if (p_sysAppointmentItem.RecurrenceObject != null)
                 {
                     switch (p_sysAppointmentItem.RecurrenceObject.m_RecurrencePattern)
                     {
@@ -2759,7 +2759,7 @@ namespace Office365EWSWriter
                                 else
                                 {
                                     weekDays = getWeekDays(p_sysAppointmentItem.RecurrenceObject.YearlyRecurrence.WeekDaysEnum.ToString());
-                                    DayOfTheWeekIndex dayIndex = getWeekIndex((int)p_sysAppointmentItem.RecurrenceObject.YearlyRecurrence.WeekEnum);
+                                    DayOfTheWeekIndex dayIndex = getWeekIndex(p_sysAppointmentItem.RecurrenceObject.YearlyRecurrence.WeekEnum);
                                     objRecurrence = new Recurrence.RelativeYearlyPattern(p_sysAppointmentItem.RecurrenceObject.RecurrenceStartDate, month, weekDays[0], dayIndex);
                                 }
                                 if (p_sysAppointmentItem.RecurrenceObject.YearlyRecurrence.NoEndDate)
@@ -2800,7 +2800,7 @@ namespace Office365EWSWriter
             DayOfTheWeek[] weekDays = null;
             try
             {
-                if ((object)p_sysTaskItem.ObjectRecurrence != null)
+                if (p_sysTaskItem.ObjectRecurrence != null)
                 {
                     switch (p_sysTaskItem.ObjectRecurrence.RecurrencePattern)
                     {
@@ -2921,7 +2921,7 @@ namespace Office365EWSWriter
                                 else
                                 {
                                     weekDays = getWeekDays(p_sysTaskItem.ObjectRecurrence.YearlyRecurrence.WeekDaysEnum.ToString());
-                                    DayOfTheWeekIndex dayIndex = getWeekIndex((int)p_sysTaskItem.ObjectRecurrence.YearlyRecurrence.WeekEnum);
+                                    DayOfTheWeekIndex dayIndex = getWeekIndex(p_sysTaskItem.ObjectRecurrence.YearlyRecurrence.WeekEnum);
                                     objRecurrence = new Recurrence.RelativeYearlyPattern(p_sysTaskItem.ObjectRecurrence.RecurrenceStartDate, month, weekDays[0], dayIndex);
                                 }
                                 if (p_sysTaskItem.ObjectRecurrence.RecurrenceStartDate != DateTime.MinValue)
