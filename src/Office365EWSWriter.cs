@@ -438,7 +438,7 @@ namespace Office365EWSWriter
         {
             try
             {
-                System.Net.IPHostEntry ipHost = System.Net.Dns.GetHostEntry("www.google.com");
+                System.Net.Dns.GetHostEntry("www.google.com");
                 return true;
             }
             catch (Exception ex)

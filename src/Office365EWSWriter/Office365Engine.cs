@@ -107,7 +107,7 @@ namespace Office365EWSWriter
                             exchangeService.TraceEnabled = false;
                         }
 
-                        Folder fold = Folder.Bind(exchangeService, WellKnownFolderName.MsgFolderRoot); //only for checking authentication if it is correct.
+                        Folder.Bind(exchangeService, WellKnownFolderName.MsgFolderRoot); //only for checking authentication if it is correct.
                     }
                 }
             }
@@ -185,7 +185,7 @@ namespace Office365EWSWriter
                             exchangeService.TraceEnabled = false;
                         }
 
-                        Folder fold = Folder.Bind(exchangeService, WellKnownFolderName.MsgFolderRoot); //only for checking authentication if it is correct.
+                        Folder.Bind(exchangeService, WellKnownFolderName.MsgFolderRoot); //only for checking authentication if it is correct.
                     }
                 }
             }
@@ -625,7 +625,7 @@ namespace Office365EWSWriter
         {
             try
             {
-                IPHostEntry p = System.Net.Dns.GetHostEntry("www.google.com");
+                System.Net.Dns.GetHostEntry("www.google.com");
                 return true;
             }
             catch (Exception)
@@ -993,9 +993,7 @@ namespace Office365EWSWriter
                                         richEditControl.Rtf = m_regEx.Replace(p_tempMail.RTFBody, m_replacementString);
                                         if(!string.IsNullOrEmpty(richEditControl.Rtf))
                                         {
-                                            byte[] byteArray = System.Text.Encoding.UTF8.GetBytes(richEditControl.Rtf);
                                             m_objEWSMailItem.Body = richEditControl.Text;
-                                            byteArray = null;
                                         }
                                         richEditControl.Dispose();
                                     }
@@ -1195,9 +1193,7 @@ namespace Office365EWSWriter
                                     richEditControl.Rtf = m_regEx.Replace(p_tempMail.RTFBody, m_replacementString);
                                     if (!string.IsNullOrEmpty(richEditControl.Rtf))
                                     {
-                                        byte[] byteArray = System.Text.Encoding.UTF8.GetBytes(richEditControl.Rtf);
                                         m_objEWSMailItem.Body = richEditControl.Text;
-                                        byteArray = null;
                                     }
                                     richEditControl.Dispose();
                                 }
@@ -1251,7 +1247,7 @@ namespace Office365EWSWriter
                                         if (System.IO.File.Exists(p_filepath))
                                         {
                                             byteArray = System.IO.File.ReadAllBytes(p_filepath);
-                                            FileAttachment ff = m_objEWSMailItem.Attachments.AddFileAttachment(fileName, byteArray);
+                                            m_objEWSMailItem.Attachments.AddFileAttachment(fileName, byteArray);
                                             byteArray = null;
                                         }
                                         try
@@ -1273,11 +1269,11 @@ namespace Office365EWSWriter
                                         if (string.IsNullOrEmpty(s) && !string.IsNullOrEmpty(attachment.Extension))
                                         {
                                             var name = attachment.FileName + attachment.Extension;
-                                            FileAttachment ff = m_objEWSMailItem.Attachments.AddFileAttachment(name, attachment.AsArray);
+                                            m_objEWSMailItem.Attachments.AddFileAttachment(name, attachment.AsArray);
                                         }
                                         else
                                         {
-                                            FileAttachment ff = m_objEWSMailItem.Attachments.AddFileAttachment(attachment.FileName, attachment.AsArray);
+                                            m_objEWSMailItem.Attachments.AddFileAttachment(attachment.FileName, attachment.AsArray);
                                         }
                                     }
                                 }
@@ -1844,11 +1840,11 @@ namespace Office365EWSWriter
                                     if (string.IsNullOrEmpty(s) && !string.IsNullOrEmpty(attachment.Extension))
                                     {
                                         var name = attachment.FileName + attachment.Extension;
-                                        FileAttachment ff2 = contactItem.Attachments.AddFileAttachment(name, attachment.AsArray);
+                                        contactItem.Attachments.AddFileAttachment(name, attachment.AsArray);
                                     }
                                     else
                                     {
-                                        FileAttachment ff2 = contactItem.Attachments.AddFileAttachment(attachment.FileName, attachment.AsArray);
+                                        contactItem.Attachments.AddFileAttachment(attachment.FileName, attachment.AsArray);
                                     }
                                 }                           
                             }
