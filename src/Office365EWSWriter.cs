@@ -34,7 +34,7 @@ namespace Office365EWSWriter
         bool m_IsPaused = false;
         bool m_isItemSerialised = false;
         int m_noOfSerItem = 0;
-        int m_noOfExpoertedSerItem = 0;
+        int m_noOfExportedSerItem = 0;
         List<String[]> m_SkippedMailList = new List<string[]>();
         int m_MaxThreadCount = 1;
         string m_strTempPath = "";
@@ -122,8 +122,8 @@ namespace Office365EWSWriter
             {
                 if (m_objOffice365Engine.m_isItemSerialised)
                 {
-                    m_objOffice365Engine.eve_ExportDeserialisedObj -= new Office365Engine.ExportDeserialisedObj(ExportSerializdsItem);
-                    m_objOffice365Engine.eve_ExportDeserialisedObj += new Office365Engine.ExportDeserialisedObj(ExportSerializdsItem);
+                    m_objOffice365Engine.eve_ExportDeserialisedObj -= new Office365Engine.ExportDeserialisedObj(ExportSerializedItem);
+                    m_objOffice365Engine.eve_ExportDeserialisedObj += new Office365Engine.ExportDeserialisedObj(ExportSerializedItem);
                     m_noOfSerItem = m_objOffice365Engine.m_noOfSerItem;
                     Status = m_objOffice365Engine.DeSerializeObjects(SerializeobjPath);
                 }
@@ -139,7 +139,7 @@ namespace Office365EWSWriter
             return Status;
         }
 
-        private void ExportSerializdsItem(SerializeParams p_objSerializeParams)
+        private void ExportSerializedItem(SerializeParams p_objSerializeParams)
         {
             FileStream ObjTempEml = null;
             try
@@ -182,7 +182,7 @@ namespace Office365EWSWriter
                     {
                         if (ObjTempEml != null)
                             ObjTempEml.Close();
-                        m_objLogFile.LogError(MethodBase.GetCurrentMethod().Name, "ExportSerializdsItem()",ex);
+                        m_objLogFile.LogError(MethodBase.GetCurrentMethod().Name, "ExportSerializedItem()",ex);
                     }
                     CreateParams ObjCreateParams = new CreateParams();
                     ObjCreateParams.objGenericMsgItem = ObjGenericMsgItem;
@@ -192,7 +192,7 @@ namespace Office365EWSWriter
             }
             catch (System.Exception ex)
             {
-                m_objLogFile.LogError(MethodBase.GetCurrentMethod().Name, "ExportSerializdsItem()",ex);
+                m_objLogFile.LogError(MethodBase.GetCurrentMethod().Name, "ExportSerializedItem()",ex);
             }
         }
 
@@ -387,7 +387,7 @@ namespace Office365EWSWriter
                     bstatus = m_objOffice365Engine.addItem(objOfcFolder, ObjGenericMsgItem, ref objInfo, objThreadParameters.f_objExchangeService);
                     if (m_objOffice365Engine.m_isItemDeSerialised)
                     {
-                        Interlocked.Increment(ref m_noOfExpoertedSerItem);
+                        Interlocked.Increment(ref m_noOfExportedSerItem);
                     }
                 }
                 if (bstatus)
@@ -399,7 +399,7 @@ namespace Office365EWSWriter
                     SerializeFailedItem(objThreadParameters.f_Folder, ObjGenericMsgItem);
                     RaiseOnExportFailure(objInfo);
                 }
-                if (m_objOffice365Engine.m_isItemDeSerialised && m_noOfExpoertedSerItem == m_noOfSerItem)
+                if (m_objOffice365Engine.m_isItemDeSerialised && m_noOfExportedSerItem == m_noOfSerItem)
                 {
                     RaiseExportCompleted();
                 }
@@ -426,7 +426,7 @@ namespace Office365EWSWriter
                 string strFilePath = p_objItem is Mail ? ((Mail)p_objItem).m_strEMLFilePath : (p_objItem is AppointmentItem ? ((AppointmentItem)p_objItem).ICSPath : null);
                 if (File.Exists(strFilePath))
                     objSerializeParams.TempEmlBytes = File.ReadAllBytes(strFilePath);
-                m_objOffice365Engine.SeriliazeFailedObject(SerializeobjPath, objSerializeParams);
+                m_objOffice365Engine.SerializeFailedObject(SerializeobjPath, objSerializeParams);
             }
             catch (System.Exception ex)
             {

@@ -1018,11 +1018,11 @@ namespace Office365EWSWriter
                                 {
                                     string strCategory = categoryOption.Trim();
 
-                                    bool All_Alphanumericsdovalid = strCategory.All(c => Char.IsLetterOrDigit(c) || c == '_' || c == ' ' || c == '/'|| c=='&');
+                                    bool isCategoryValid = strCategory.All(c => Char.IsLetterOrDigit(c) || c == '_' || c == ' ' || c == '/'|| c=='&');
 
                                     strCategory = m_regEx.Replace(strCategory, m_replacementString);
 
-                                    if (All_Alphanumericsdovalid && (!(string.IsNullOrEmpty(strCategory))))
+                                    if (isCategoryValid && (!(string.IsNullOrEmpty(strCategory))))
                                     {
                                         m_objEWSMailItem.Categories.Add(strCategory);
                                     }
@@ -1115,11 +1115,11 @@ namespace Office365EWSWriter
                             {
                                 string strCategory = categoryOption.Trim();
 
-                                bool All_Alphanumericsdovalid = strCategory.All(c => Char.IsLetterOrDigit(c) || c == '_' || c == ' ' || c == '&');
+                                bool isCategoryValid = strCategory.All(c => Char.IsLetterOrDigit(c) || c == '_' || c == ' ' || c == '&');
 
                                 strCategory = m_regEx.Replace(strCategory, m_replacementString);
 
-                                if (All_Alphanumericsdovalid && (!(string.IsNullOrEmpty(strCategory))))
+                                if (isCategoryValid && (!(string.IsNullOrEmpty(strCategory))))
                                 {
                                     m_objEWSMailItem.Categories.Add(strCategory);
                                 }
@@ -2200,9 +2200,9 @@ namespace Office365EWSWriter
                     string[] categoryOptions = p_sysAppointmentItem.Categories.Split(trimChars);
                     foreach (string categoryOption in categoryOptions)
                     {
-                        bool All_Alphanumericsdovalid = categoryOption.All(c => Char.IsLetterOrDigit(c) || c == '_' || c == ' ' || c == '/' || c == '&');
+                        bool isCategoryValid = categoryOption.All(c => Char.IsLetterOrDigit(c) || c == '_' || c == ' ' || c == '/' || c == '&');
 
-                        if (All_Alphanumericsdovalid)
+                        if (isCategoryValid)
                         {
                             string strCategory = categoryOption.Trim();
                             strCategory = m_regEx.Replace(strCategory, m_replacementString);
@@ -2499,8 +2499,8 @@ namespace Office365EWSWriter
                         string[] categoryOptions = p_sysTaskItem.Categories.Split(trimChars);
                         foreach (string categoryOption in categoryOptions)
                         {
-                            bool All_Alphanumericsdovalid = categoryOption.All(c => Char.IsLetterOrDigit(c) || c == '_' || c == ' ' || c == '/' || c == '&');
-                            if (All_Alphanumericsdovalid)
+                            bool isCategoryValid = categoryOption.All(c => Char.IsLetterOrDigit(c) || c == '_' || c == ' ' || c == '/' || c == '&');
+                            if (isCategoryValid)
                             {
                                 string categoryTrimmedAndSpecialCharReplaced = categoryOption.Trim();
                                 categoryTrimmedAndSpecialCharReplaced = m_regEx.Replace(categoryTrimmedAndSpecialCharReplaced, m_replacementString);
@@ -3223,9 +3223,9 @@ namespace Office365EWSWriter
             return isSuccess;
         }
 
-        internal bool SeriliazeFailedObject(string SerializeobjPath,SerializeParams p_ObjSerializeParam)
+        internal bool SerializeFailedObject(string SerializeobjPath,SerializeParams p_ObjSerializeParam)
         {
-            string methodName = "SeriliazeFailedObject";
+            string methodName = "SerializeFailedObject";
             bool isSuccess = false;
             m_IsPaused = true;
             BinaryFormatter formatter;
